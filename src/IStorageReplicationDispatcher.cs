@@ -8,6 +8,7 @@ namespace Dravonix.Sdk.ObjectStorage;
 /// them asynchronously to eligible remote ARM instances. The dispatcher receives the committed bucket
 /// and object key plus the source ARM identity and the resolved tenant scope; the dispatcher owns
 /// observed-truth reads against the local provider, peer resolution, and outbound push.
+/// Optional fan-out after primary logical PUT; no cluster I/O in adapter.
 /// </summary>
 /// <remarks>
 /// The dispatcher is a caller-owned seam. <c>LocalStorageProvider</c> ships a no-op default so
@@ -20,6 +21,8 @@ public interface IStorageReplicationDispatcher
     /// <summary>
     /// Reports a change that is already committed. The caller's result must not depend on this
     /// task, so implementations observe their own failures.
+    /// This is called after the primary logical PUT. sourceArmId names the arm that accepted that
+    /// write, and scope carries the tenant for the fan-out.
     /// </summary>
     Task DispatchAsync(
         string bucketId,

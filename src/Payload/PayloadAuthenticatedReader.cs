@@ -289,7 +289,7 @@ public static class PayloadAuthenticatedReader
             ? new PayloadAadContext
             {
                 Kind = PayloadAadKind.DirectPut,
-                ProfileVersion = envelope.FormatVersion,
+                ProfileVersion = (uint)envelope.FormatVersion,
                 Scope = scope,
                 PhysicalRegion = physicalRegion,
                 ObjectId = envelope.ObjectId,
@@ -306,7 +306,7 @@ public static class PayloadAuthenticatedReader
             : new PayloadAadContext
             {
                 Kind = PayloadAadKind.Multipart,
-                ProfileVersion = envelope.FormatVersion,
+                ProfileVersion = (uint)envelope.FormatVersion,
                 Scope = scope,
                 PhysicalRegion = physicalRegion,
                 ObjectId = envelope.ObjectId,

@@ -283,8 +283,8 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
                         plaintextLength,
                         plaintext,
                         destination,
-                        flushOutput: true,
-                        cancellationToken: ct).ConfigureAwait(false);
+                        hashPlaintext: true,
+                        ct).ConfigureAwait(false);
 
                     await destination.FlushAsync(ct).ConfigureAwait(false);
 

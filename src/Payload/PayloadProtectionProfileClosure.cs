@@ -25,3 +25,9 @@ public static class PayloadWireProfile
     /// <summary>Superseded profile that must never open as current.</summary>
     public const string SupersededV1ProfileId = "PAYLOAD-AEAD-1";
 }
+
+/// <summary>Key sizes of the qualified payload profile (AES-256-GCM).</summary>
+public static class QualifiedPayloadProfile
+{
+    public const int Aes256KeyLength = 32;
+}
