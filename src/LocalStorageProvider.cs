@@ -327,9 +327,10 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
                 var plaintextLength = envelope.CommittedLength;
                 // Ranges are clamped into the plaintext. Example: length 10, RangeStart 4,
                 // RangeEnd 20 gives start 4, stop 9, count 6. A start past the end is pulled back
-                // to the last byte, and a start above the stop gives count 0.
+                // to the last byte, and a start above the stop gives count 0. An empty object
+                // gives start 0 and stop -1, the empty range the reader accepts.
                 var start = Math.Min(Math.Max(o.RangeStart ?? 0L, 0L), plaintextLength == 0 ? 0L : plaintextLength - 1L);
-                var stop = o.RangeEnd is { } rangeEnd ? Math.Min(Math.Max(rangeEnd, 0L), plaintextLength == 0 ? 0L : plaintextLength - 1L) : Math.Max(0L, plaintextLength - 1L);
+                var stop = o.RangeEnd is { } rangeEnd ? Math.Min(Math.Max(rangeEnd, 0L), plaintextLength - 1L) : plaintextLength - 1L;
                 var count = start > stop ? 0L : (stop - start) + 1;
                 var payloadStream = new FileStream(payload, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
                 var baseStream = await PayloadAuthenticatedReader.OpenAsync(_seam!, c.Scope, PhysicalRegion!, envelope, payloadStream, start, stop, ct).ConfigureAwait(false);
