@@ -107,10 +107,11 @@ internal static class LocalStorageBasePathLock
             return MarkerOlderThanGrace(lockPath);
         }
 
-        // Our own pid with no registry entry means no live lease in this process holds the marker.
+        // Our own pid means a stale marker unless a live lease in this process holds it under a
+        // spelling that differs only in case, as on a case-insensitive file system.
         if (ownerPid == ourPid)
         {
-            return true;
+            return !Registry.Values.Any(entry => string.Equals(entry.LockPath, lockPath, StringComparison.OrdinalIgnoreCase));
         }
 
         // Any running process with this pid counts as the owner.

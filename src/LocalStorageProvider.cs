@@ -249,7 +249,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
         // Scope-quota check-then-move is guarded by a per-scope write lock so
         // concurrent same-scope puts cannot both pass the check.
         var scopeLock = ScopeLock(c.Scope); await scopeLock.WaitAsync(ct).ConfigureAwait(false);
-        var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) await baseCommit.WaitAsync(ct).ConfigureAwait(false);
+        var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; }
         try
         {
             // The existing payload length is subtracted so an overwrite is charged only the
@@ -326,14 +326,16 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
                     return Fail<GetObjectResult>("PROVIDER_UNAVAILABLE", "The stored object identity does not match the requested object; the read is denied.");
                 var plaintextLength = envelope.CommittedLength;
                 // Ranges are clamped into the plaintext. Example: length 10, RangeStart 4,
-                // RangeEnd 20 gives start 4, stop 9, count 6. A start past the end is pulled back
-                // to the last byte, and a start above the stop gives count 0. An empty object
-                // gives start 0 and stop -1, the empty range the reader accepts.
-                var start = Math.Min(Math.Max(o.RangeStart ?? 0L, 0L), plaintextLength == 0 ? 0L : plaintextLength - 1L);
+                // RangeEnd 20 gives start 4, stop 9, count 6. A start past the end is clamped to
+                // the length, and a start above the stop gives count 0. An empty object gives
+                // start 0 and stop -1, the empty range the reader accepts.
+                var start = Math.Min(Math.Max(o.RangeStart ?? 0L, 0L), plaintextLength);
                 var stop = o.RangeEnd is { } rangeEnd ? Math.Min(Math.Max(rangeEnd, 0L), plaintextLength - 1L) : plaintextLength - 1L;
                 var count = start > stop ? 0L : (stop - start) + 1;
                 var payloadStream = new FileStream(payload, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
-                var baseStream = await PayloadAuthenticatedReader.OpenAsync(_seam!, c.Scope, PhysicalRegion!, envelope, payloadStream, start, stop, ct).ConfigureAwait(false);
+                Stream baseStream;
+                try { baseStream = await PayloadAuthenticatedReader.OpenAsync(_seam!, c.Scope, PhysicalRegion!, envelope, payloadStream, start, stop, ct).ConfigureAwait(false); }
+                catch { await payloadStream.DisposeAsync().ConfigureAwait(false); throw; }
                 // The reader already receives the plaintext start and stop; the bounded wrapper is
                 // added only for a sub-range, to cap the bytes handed to the caller at count.
                 var s = start == 0L && count == plaintextLength ? baseStream : new BoundedReadStream(baseStream, count);
@@ -344,7 +346,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
             // count 0. Example: size 10, RangeStart 8 and no RangeEnd give start0 8, end 9, count0
             // 2. With no range at all count0 is size, so an empty file gives an empty stream.
             var start0 = Math.Min(Math.Max(o.RangeStart ?? 0L, 0L), size);
-            var end = Math.Min(o.RangeEnd ?? Math.Max(0L, size - 1L), Math.Max(0L, size - 1L));
+            var end = Math.Min(o.RangeEnd ?? size - 1L, size - 1L);
             var count0 = o.RangeStart is null && o.RangeEnd is null ? size : start0 > end ? 0L : end - start0 + 1;
             var stream = new FileStream(payload, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true) { Position = start0 }; Stream s0 = count0 == size && start0 == 0 ? stream : new BoundedReadStream(stream, count0);
             return ProviderOperationResult<GetObjectResult>.Success(new GetObjectResult { Object = ToObject(b, k, payload, meta) with { Size = count0 }, Content = s0 });
@@ -365,14 +367,14 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
             {
             // Lock order as in writes: per-path, then per-scope, then the base commit lock.
             var scopeLock = ScopeLock(c.Scope); await scopeLock.WaitAsync(ct).ConfigureAwait(false);
-            var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) await baseCommit.WaitAsync(ct).ConfigureAwait(false);
+            var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; }
             try
             {
             // Existence is captured before deleting, so deleting a missing object reports false
             // rather than an error. The payload goes first, so listings stop showing the key
             // before its metadata is removed.
             var existed = File.Exists(payload);
-            TryDelete(payload);
+            if (existed) File.Delete(payload);
             TryDelete(MetaPath(c.Scope, b, k));
             TryDelete(EnvelopePath(c.Scope, b, k));
             return ProviderOperationResult<bool>.Success(existed);
@@ -481,7 +483,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
         // so a concurrent completion cannot pass the quota check against a stale
         // usage snapshot.
         var scopeLock = ScopeLock(c.Scope); await scopeLock.WaitAsync(ct).ConfigureAwait(false);
-        var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) await baseCommit.WaitAsync(ct).ConfigureAwait(false);
+        var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; }
         try
         {
             if (CheckQuota(c.Scope, new FileInfo(tmp).Length - replaced) is { } full) return ProviderOperationResult<CompleteMultipartUploadResult>.Failure(full);
@@ -546,7 +548,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
         catch (Exception ex) { return ProviderOperationResult<StorageInfo>.Failure(MapError(ex)); }
     }
 
-    public Task<ProviderOperationResult<AccessKeySecret>> CreateAccessKeyAsync(StorageProviderContext c, CreateAccessKeyOptions? o, CancellationToken ct = default) => KeyChange(c, NewAccessKeyId(), null, (o ?? new()).ApplicationId ?? c.Scope.Application);
+    public async Task<ProviderOperationResult<AccessKeySecret>> CreateAccessKeyAsync(StorageProviderContext c, CreateAccessKeyOptions? o, CancellationToken ct = default) { if (await Ready<AccessKeySecret>(ct) is { } not) return not; return await KeyChange(c, NewAccessKeyId(), null, (o ?? new()).ApplicationId ?? c.Scope.Application).ConfigureAwait(false); }
     /// <summary>
     /// Rotation keeps the key id and overwrites its record with a new salt and digest, so the old
     /// secret no longer matches. A key owned by another scope gets the same answer as a missing
@@ -650,9 +652,10 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
     private static void ValidateBucket(string bucket) { if (string.IsNullOrWhiteSpace(bucket) || bucket.Length is < 3 or > 63 || bucket.Any(x => !(char.IsLower(x) || char.IsDigit(x) || x == '-')) || bucket.StartsWith('-') || bucket.EndsWith('-')) throw new ArgumentException("Invalid bucket id.", nameof(bucket)); }
     /// <summary>
     /// Up to 1024 characters, no NUL, not rooted, not under the reserved prefix, and no empty, "."
-    /// or ".." segment, which also rules out leading, trailing and doubled '/'.
+    /// or ".." segment between '/' or platform separators, which also rules out leading, trailing
+    /// and doubled separators.
     /// </summary>
-    private static void ValidateKey(string key) { if (string.IsNullOrWhiteSpace(key) || key.Length > 1024 || key.Contains('\0') || key.StartsWith("__dravonix_meta__/", StringComparison.Ordinal) || Path.IsPathRooted(key) || key.Split('/').Any(x => x is "" or "." or "..")) throw new ArgumentException("Invalid object key.", nameof(key)); }
+    private static void ValidateKey(string key) { if (string.IsNullOrWhiteSpace(key) || key.Length > 1024 || key.Contains('\0') || key.StartsWith("__dravonix_meta__/", StringComparison.Ordinal) || Path.IsPathRooted(key) || key.Split('/', Path.DirectorySeparatorChar).Any(x => x is "" or "." or "..")) throw new ArgumentException("Invalid object key.", nameof(key)); }
     /// <summary>
     /// The requested region must equal the configured one exactly (ordinal); on a null region every
     /// bucket creation is refused.
@@ -783,7 +786,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
                 ApplyPrivatePermissions(tmp, false);
                 var scopeLock = ScopeLock(c.Scope);
                 await scopeLock.WaitAsync(ct).ConfigureAwait(false);
-                var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) await baseCommit.WaitAsync(ct).ConfigureAwait(false);
+                var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; }
                 try
                 {
                     var replaced = File.Exists(target) ? new FileInfo(target).Length : 0L;

@@ -356,7 +356,10 @@ internal sealed class StorageGuard
                 throw Invalid($"Part number {part.PartNumber} appears more than once.");
             }
 
-            ArgumentException.ThrowIfNullOrWhiteSpace(part.ETag);
+            if (string.IsNullOrWhiteSpace(part.ETag))
+            {
+                throw Invalid($"Part {part.PartNumber} needs an ETag.");
+            }
         }
     }
 

@@ -13,7 +13,7 @@ public static class StorageIdentifiers
     /// Needs a lowercase letter or digit at each end with 1 to 61 letters, digits or hyphens
     /// between, giving 3 to 63 chars. "a-b" passes; "ab", "-ab" and "Ab" fail.
     /// </summary>
-    private static readonly Regex BucketIdPattern = new("^[a-z0-9][a-z0-9-]{1,61}[a-z0-9]$", RegexOptions.Compiled);
+    private static readonly Regex BucketIdPattern = new("^[a-z0-9][a-z0-9-]{1,61}[a-z0-9]\\z", RegexOptions.Compiled);
 
     /// <summary>Rejects an empty or malformed opaque public bucket identifier.</summary>
     /// <param name="bucketId">The candidate bucket identifier.</param>

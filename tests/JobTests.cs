@@ -89,6 +89,35 @@ public sealed class JobTests
     }
 
     [Fact]
+    public async Task CancelledWaitOnTheBaseCommitLockReleasesTheScope()
+    {
+        using var storage = await Storage.OpenAsync();
+        await storage.CreateBucketAsync();
+        var other = new StorageProviderContext { Scope = new StorageScope("other", "app", "test") };
+        await storage.Provider.CreateBucketAsync(other, Storage.Bucket, new BucketCreateOptions { Region = Storage.Region });
+        await storage.PutAsync("key", [1]);
+        var upload = (await storage.Provider.CreateEncryptedMultipartUploadAsync(storage.Context, Storage.Bucket, "joined", 1, 1)).Value!;
+        var part = await upload.EncryptPartAsync(1, new MemoryStream([1]), 1);
+        Func<CancellationToken, Task>[] waits =
+        [
+            ct => storage.Provider.PutObjectAsync(storage.Context, Storage.Bucket, "key", new MemoryStream([2]), new PutObjectOptions(), ct),
+            ct => storage.Provider.DeleteObjectAsync(storage.Context, Storage.Bucket, "key", ct),
+            ct => upload.CompleteAsync([new PayloadPartRef(1, part.ETag)], ct),
+        ];
+        foreach (var wait in waits)
+        {
+            // A put in another scope holds the base commit lock until its plaintext is released.
+            var held = new HeldStream();
+            var holder = storage.Provider.PutObjectAsync(other, Storage.Bucket, "held", held, new PutObjectOptions());
+            await held.Reading.Task;
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200))) await wait(cancel.Token);
+            held.Release.SetResult();
+            Assert.True((await holder).IsSuccess);
+            await storage.PutAsync("key", [3]).WaitAsync(TimeSpan.FromSeconds(10));
+        }
+    }
+
+    [Fact]
     public async Task AccessKeys()
     {
         using var storage = await Storage.OpenAsync();
@@ -152,6 +181,8 @@ public sealed class JobTests
             using (var contended = new LocalStorageProvider(folder, Storage.Region, Storage.Zones, payloadKeySeam: new InMemoryPayloadKeyEnvelopeSeam()))
             {
                 Assert.Equal("STORAGE_LOCK_CONTENDED", (await contended.InitializeAsync()).Error?.Code);
+                Assert.Equal("STORAGE_LOCK_CONTENDED", (await contended.CreateAccessKeyAsync(new StorageProviderContext { Scope = Storage.Scope }, null)).Error?.Code);
+                Assert.False(Directory.Exists(Path.Combine(folder, "accesskeys")));
             }
 
             await File.WriteAllTextAsync(marker, $"{int.MaxValue}\n");
@@ -162,6 +193,20 @@ public sealed class JobTests
         finally
         {
             Directory.Delete(folder, true);
+        }
+    }
+
+    private sealed class HeldStream() : MemoryStream(new byte[] { 1 })
+    {
+        public TaskCompletionSource Reading { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            Reading.TrySetResult();
+            await Release.Task;
+            return await base.ReadAsync(buffer, cancellationToken);
         }
     }
 

@@ -45,6 +45,22 @@ public sealed class PayloadTests : IDisposable
     }
 
     [Fact]
+    public async Task DirectPutAfterEarlierBytesReadsBack()
+    {
+        var data = Storage.Random(3000);
+        var seam = new InMemoryPayloadKeyEnvelopeSeam();
+        var objectId = PayloadObjectIdentity.Create(Storage.Scope, Storage.Bucket, "key");
+        using var destination = new MemoryStream();
+        destination.Write(new byte[40]);
+        var envelope = await PayloadCiphertextWriter.EncryptAsync(seam, Storage.Scope, Storage.Region, objectId, 1, data.Length, new MemoryStream(data), destination);
+        using var stored = new MemoryStream(destination.ToArray()[40..]);
+        using var plaintext = await PayloadAuthenticatedReader.OpenAsync(seam, Storage.Scope, Storage.Region, envelope, stored, 0, data.Length - 1);
+        using var copy = new MemoryStream();
+        await plaintext.CopyToAsync(copy);
+        Assert.Equal(data, copy.ToArray());
+    }
+
+    [Fact]
     public async Task EnvelopeValidationRejectsReorderedGappedAndMisdigestedParts()
     {
         var envelope = await CompleteThreePartsAsync();

@@ -127,6 +127,7 @@ public static class PayloadCiphertextWriter
         try
         {
             // The commitment slot is written as zeros here and filled in once the tags are known.
+            var headerPosition = destination.Position;
             WriteHeader(destination, chunkCount, plaintextLength);
 
             var frames = await WriteFramesAsync(
@@ -139,9 +140,8 @@ public static class PayloadCiphertextWriter
             // The chunk-tag commitment is only known once all frames are written; patch it into
             // the header and restore the position.
             var endPosition = destination.Position;
-            // The patch uses an absolute offset, so the header must have started at stream
-            // position 0.
-            destination.Position = CommitmentOffset;
+            // The patch is relative to where the header started in the stream.
+            destination.Position = headerPosition + CommitmentOffset;
             await destination.WriteAsync(frames.TagCommitment, ct).ConfigureAwait(false);
             destination.Position = endPosition;
             await destination.FlushAsync(ct).ConfigureAwait(false);

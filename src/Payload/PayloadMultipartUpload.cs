@@ -199,8 +199,12 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
 
             // Retry path: the plaintext is only hashed and compared with the staged digest. No DEK
             // is generated or wrapped and nothing is written, so a rejected or matching retry
-            // leaves the staged part as it was.
-            if (_parts.TryGetValue(partNumber, out var existing))
+            // leaves the staged part as it was. The map is read under the completion lock, the
+            // lock that a concurrent part of another number records its entry under.
+            PayloadPartManifest? existing;
+            await _completionLock.WaitAsync(ct).ConfigureAwait(false);
+            try { _parts.TryGetValue(partNumber, out existing); } finally { _completionLock.Release(); }
+            if (existing is not null)
             {
                 // An idempotent re-encryption keeps no wrapped DEK: the retry only
                 // compares content identity. Compare by plaintext digest without
