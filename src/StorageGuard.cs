@@ -30,7 +30,7 @@ internal sealed class StorageGuard
     /// and a 1025-char string fails. Blank keys never reach this check because of the whitespace
     /// test above it.
     /// </summary>
-    private static readonly Regex ObjectKeyPattern = new("^[^\\x00]{1,1024}$", RegexOptions.Compiled);
+    private static readonly Regex ObjectKeyPattern = new("^[^\\x00]{1,1024}\\z", RegexOptions.Compiled);
     private readonly StorageProviderCapabilities _capabilities;
     private readonly StorageProviderLimits _limits;
     /// <summary>

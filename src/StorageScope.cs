@@ -12,7 +12,7 @@ public sealed record StorageScope
     /// Segments exclude dots, so the dot-joined Identity always splits back into exactly four
     /// segments.
     /// </summary>
-    private static readonly Regex SegmentPattern = new("^[a-zA-Z0-9_-]{1,64}$", RegexOptions.Compiled);
+    private static readonly Regex SegmentPattern = new("^[a-zA-Z0-9_-]{1,64}\\z", RegexOptions.Compiled);
 
     /// <summary>Builds a scope from its four segments, validating each against the closed grammar.</summary>
     /// <param name="tenant">The tenant segment.</param>
