@@ -249,7 +249,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
         // Scope-quota check-then-move is guarded by a per-scope write lock so
         // concurrent same-scope puts cannot both pass the check.
         var scopeLock = ScopeLock(c.Scope); await scopeLock.WaitAsync(ct).ConfigureAwait(false);
-        var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; }
+        var baseCommit = await WaitBaseCommitAsync(scopeLock, ct).ConfigureAwait(false);
         try
         {
             // The existing payload length is subtracted so an overwrite is charged only the
@@ -367,7 +367,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
             {
             // Lock order as in writes: per-path, then per-scope, then the base commit lock.
             var scopeLock = ScopeLock(c.Scope); await scopeLock.WaitAsync(ct).ConfigureAwait(false);
-            var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; }
+            var baseCommit = await WaitBaseCommitAsync(scopeLock, ct).ConfigureAwait(false);
             try
             {
             // Existence is captured before deleting, so deleting a missing object reports false
@@ -483,7 +483,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
         // so a concurrent completion cannot pass the quota check against a stale
         // usage snapshot.
         var scopeLock = ScopeLock(c.Scope); await scopeLock.WaitAsync(ct).ConfigureAwait(false);
-        var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; }
+        var baseCommit = await WaitBaseCommitAsync(scopeLock, ct).ConfigureAwait(false);
         try
         {
             if (CheckQuota(c.Scope, new FileInfo(tmp).Length - replaced) is { } full) return ProviderOperationResult<CompleteMultipartUploadResult>.Failure(full);
@@ -577,6 +577,11 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
     /// failure's code and message.
     /// </summary>
     private async Task<ProviderOperationResult<T>?> Ready<T>(CancellationToken ct) { if (!_initialized) await InitializeAsync(ct).ConfigureAwait(false); return _initialized ? null : Fail<T>(_initErrorCode ?? "PROVIDER_UNAVAILABLE", _initError ?? "The local storage arm is unavailable."); }
+    /// <summary>
+    /// Takes the base commit lock, when the base path is locked, under an already held scope lock;
+    /// a cancelled or failed wait releases the scope lock before it rethrows.
+    /// </summary>
+    private async Task<SemaphoreSlim?> WaitBaseCommitAsync(SemaphoreSlim scopeLock, CancellationToken ct) { var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; } return baseCommit; }
     private static ProviderOperationResult<T> Fail<T>(string code, string message) => ProviderOperationResult<T>.Failure(new StorageError(code, message));
     private static StorageError UnsupportedEncryptionPlacement() => new("INVALID_REQUEST", "The requested encryption-at-rest placement is unavailable on this provider arm.");
     private static StorageError EncryptedMultipartNotOnNeutralContract() => new("INVALID_REQUEST", "Multipart upload through the neutral storage contract cannot guarantee encryption at rest on this arm; the operation is denied.");
@@ -786,7 +791,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
                 ApplyPrivatePermissions(tmp, false);
                 var scopeLock = ScopeLock(c.Scope);
                 await scopeLock.WaitAsync(ct).ConfigureAwait(false);
-                var baseCommit = _basePathLease?.Commit; if (baseCommit is not null) try { await baseCommit.WaitAsync(ct).ConfigureAwait(false); } catch { scopeLock.Release(); throw; }
+                var baseCommit = await WaitBaseCommitAsync(scopeLock, ct).ConfigureAwait(false);
                 try
                 {
                     var replaced = File.Exists(target) ? new FileInfo(target).Length : 0L;
