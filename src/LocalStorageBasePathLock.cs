@@ -33,7 +33,7 @@ internal static class LocalStorageBasePathLock
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(basePath);
         // Canonicalizes the path so different spellings of one folder share one registry entry and
-        // one marker. The ordinal key still treats case variants as distinct.
+        // one marker. The ordinal key treats case variants as distinct until their marker is read.
         var canonical = Path.GetFullPath(basePath);
         var lockPath = Path.Combine(canonical, LockFileName);
         int ourPid = Environment.ProcessId;
@@ -82,6 +82,14 @@ internal static class LocalStorageBasePathLock
                 }
                 catch (IOException) when (File.Exists(lockPath))
                 {
+                    // Our own marker held by a live lease under a spelling that differs only in
+                    // case, as on a case-insensitive file system, is the same root: its entry and
+                    // commit semaphore are shared.
+                    if (TryReadOwnerPid(lockPath, out var ownerPid) && ownerPid == ourPid && Registry.Values.FirstOrDefault(entry => string.Equals(entry.LockPath, lockPath, StringComparison.OrdinalIgnoreCase)) is { } held)
+                    {
+                        held.RefCount++;
+                        return new Lease(held.CanonicalBasePath, held);
+                    }
                     // The marker exists. A stale one is deleted and creation is retried, while a
                     // live foreign owner fails at once.
                     if (ShouldReclaim(lockPath, ourPid))
@@ -107,11 +115,10 @@ internal static class LocalStorageBasePathLock
             return MarkerOlderThanGrace(lockPath);
         }
 
-        // Our own pid means a stale marker unless a live lease in this process holds it under a
-        // spelling that differs only in case, as on a case-insensitive file system.
+        // Our own pid with no registry entry means no live lease in this process holds the marker.
         if (ownerPid == ourPid)
         {
-            return !Registry.Values.Any(entry => string.Equals(entry.LockPath, lockPath, StringComparison.OrdinalIgnoreCase));
+            return true;
         }
 
         // Any running process with this pid counts as the owner.

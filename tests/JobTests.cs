@@ -174,6 +174,7 @@ public sealed class JobTests
         var folder = Storage.NewFolder();
         Directory.CreateDirectory(folder);
         var marker = Path.Combine(folder, ".dravonix-arm.lock");
+        var variant = folder.Replace("dravonix-test-", "Dravonix-Test-");
         try
         {
             // Pid 1 is always a live process; int.MaxValue is never one.
@@ -189,9 +190,20 @@ public sealed class JobTests
             using var reclaimed = new LocalStorageProvider(folder, Storage.Region, Storage.Zones, payloadKeySeam: new InMemoryPayloadKeyEnvelopeSeam());
             Assert.True((await reclaimed.InitializeAsync()).IsSuccess);
             Assert.StartsWith($"{Environment.ProcessId}\n", await File.ReadAllTextAsync(marker));
+
+            // A spelling that differs only in case, linked as a case-insensitive file system
+            // resolves it, shares the live lease, so releasing it keeps the marker.
+            Directory.CreateSymbolicLink(variant, folder);
+            using (var shared = new LocalStorageProvider(variant, Storage.Region, Storage.Zones, payloadKeySeam: new InMemoryPayloadKeyEnvelopeSeam()))
+            {
+                Assert.True((await shared.InitializeAsync()).IsSuccess);
+            }
+
+            Assert.True(File.Exists(marker));
         }
         finally
         {
+            File.Delete(variant);
             Directory.Delete(folder, true);
         }
     }
