@@ -12,7 +12,7 @@ namespace Dravonix.Sdk.ObjectStorage;
 internal sealed class StorageGuard
 {
     /// <summary>
-    /// The reserved system metadata namespace root (REQ-OS-001). Object keys and prefixes
+    /// The reserved system metadata namespace root. Object keys and prefixes
     /// under this root are system-only: the SDK rejects them on every caller data path.
     /// WHY: a single code authority (this class) so every arm rejects the same set
     /// without duplicating the prefix logic.
@@ -56,7 +56,7 @@ internal sealed class StorageGuard
         _regionComplianceZones = regionComplianceZones ?? new Dictionary<string, string>(StringComparer.Ordinal);
     }
 
-    /// <summary>Rejects a bucket identifier that does not conform to the shared bucket-id grammar (REQ-OS-032).</summary>
+    /// <summary>Rejects a bucket identifier that does not conform to the shared bucket-id grammar.</summary>
     /// <param name="bucketId">The candidate bucket identifier.</param>
     /// <exception cref="DravonixSdkException">Thrown when the identifier is malformed or resembles an address.</exception>
     public void EnsureBucketId(string bucketId)
@@ -65,7 +65,7 @@ internal sealed class StorageGuard
         StorageIdentifiers.EnsureBucketId(bucketId);
     }
 
-    /// <summary>Rejects an empty, overlong, or NUL-containing object key (REQ-OS-022).</summary>
+    /// <summary>Rejects an empty, overlong, or NUL-containing object key.</summary>
     /// <param name="objectKey">The candidate object key.</param>
     /// <exception cref="DravonixSdkException">Thrown when the key is null, blank, overlong, or contains a NUL character.</exception>
     public void EnsureObjectKey(string objectKey)
@@ -81,7 +81,7 @@ internal sealed class StorageGuard
             throw Invalid("An object key must be 1-1024 characters and must not contain a NUL character.");
         }
 
-        // WHY: reserved system metadata keys are not addressable by tenants (REQ-OS-001);
+        // WHY: reserved system metadata keys are not addressable by tenants;
         // a tenant key under the reserved prefix would collide with SDK-managed records.
         if (objectKey.StartsWith(ReservedMetadataPrefix, StringComparison.Ordinal))
         {
@@ -91,7 +91,7 @@ internal sealed class StorageGuard
 
     /// <summary>
     /// Rejects an operator-supplied list prefix that addresses the reserved system
-    /// metadata namespace (REQ-OS-001). A prefix under the reserved prefix, or naming
+    /// metadata namespace. A prefix under the reserved prefix, or naming
     /// the namespace root itself, is rejected.
     /// </summary>
     /// <param name="prefix">The candidate list prefix; null/empty is a no-op.</param>
@@ -144,7 +144,7 @@ internal sealed class StorageGuard
         }
     }
 
-    /// <summary>Rejects a storage tier that the arm does not declare as supported (REQ-OS-027).</summary>
+    /// <summary>Rejects a storage tier that the arm does not declare as supported.</summary>
     /// <param name="tier">The candidate storage tier.</param>
     /// <exception cref="DravonixSdkException">Thrown when the tier is unrecognised or not among the supported tiers.</exception>
     public void EnsureTier(StorageTier tier)
@@ -158,7 +158,7 @@ internal sealed class StorageGuard
 
         if (!_capabilities.SupportedTiers.Contains(tier))
         {
-            // Tier support is a provider-gated capability (REQ-OS-027); reject
+            // Tier support is a provider-gated capability; reject
             // rather than quietly accepting an unavailable tier.
             throw new DravonixSdkException(
                 "TIER_NOT_SUPPORTED",
@@ -167,7 +167,7 @@ internal sealed class StorageGuard
         }
     }
 
-    /// <summary>Rejects a replication configuration that is internally inconsistent (REQ-OS-031).</summary>
+    /// <summary>Rejects a replication configuration that is internally inconsistent.</summary>
     /// <param name="mode">The requested replication mode.</param>
     /// <param name="destinationRegions">The requested destination regions.</param>
     /// <exception cref="DravonixSdkException">Thrown when the mode is unrecognised, the destination list is missing, a replicated mode has no destination, or same-region replication names more than one destination.</exception>
@@ -200,7 +200,7 @@ internal sealed class StorageGuard
         }
     }
 
-    /// <summary>Rejects a destination region that is not in the documented region registry (REQ-OS-031).</summary>
+    /// <summary>Rejects a destination region that is not in the documented region registry.</summary>
     /// <param name="destinationRegions">The requested destination regions.</param>
     /// <exception cref="DravonixSdkException">Thrown when any destination region is absent from the region registry.</exception>
     public void EnsureDestinationRegionsKnown(IReadOnlyList<string> destinationRegions)
@@ -219,7 +219,7 @@ internal sealed class StorageGuard
         }
     }
 
-    /// <summary>Verifies that the requested destination regions fall within the configured data-residency constraint (REQ-OS-016/031).</summary>
+    /// <summary>Verifies that the requested destination regions fall within the configured data-residency constraint.</summary>
     /// <param name="constraint">The data-residency constraint.</param>
     /// <param name="bucketRegion">The bucket's home region.</param>
     /// <param name="destinationRegions">The requested destination regions, or null when the destination list is not yet known.</param>
@@ -266,7 +266,7 @@ internal sealed class StorageGuard
         }
     }
 
-    /// <summary>Rejects an inverted or negative byte range (REQ-OS-023).</summary>
+    /// <summary>Rejects an inverted or negative byte range.</summary>
     /// <param name="start">The inclusive range start.</param>
     /// <param name="end">The inclusive range end.</param>
     /// <exception cref="DravonixSdkException">Thrown when either bound is negative or the start exceeds the end.</exception>
@@ -390,7 +390,7 @@ internal sealed class StorageGuard
         }
     }
 
-    /// <summary>Rejects an encryption-at-rest request the arm cannot honour as declared (REQ-OS-029).</summary>
+    /// <summary>Rejects an encryption-at-rest request the arm cannot honour as declared.</summary>
     /// <param name="config">The requested encryption configuration.</param>
     /// <param name="requiresEncryptionAtRest">True when the placement requires encryption at rest.</param>
     /// <exception cref="DravonixSdkException">Thrown when at-rest encryption is required but unsupported, or the config is missing or has an unrecognised key-ownership value.</exception>
@@ -404,7 +404,7 @@ internal sealed class StorageGuard
             throw Invalid("The requested encryption-at-rest posture is not recognised.");
         }
 
-        // Encryption at rest is a provider-gated capability (REQ-OS-029); an
+        // Encryption at rest is a provider-gated capability; an
         // arm that cannot honour the request must not pretend it did.
         if (requiresEncryptionAtRest && !_capabilities.SupportsEncryptionAtRest)
         {
@@ -430,7 +430,7 @@ internal sealed class StorageGuard
         }
     }
 
-    /// <summary>Rejects a lifecycle-transition list that contains an invalid transition (REQ-OS-027).</summary>
+    /// <summary>Rejects a lifecycle-transition list that contains an invalid transition.</summary>
     /// <param name="transitions">The candidate lifecycle transitions.</param>
     /// <exception cref="DravonixSdkException">Thrown when a transition is null, has a negative age, or names an unsupported target tier.</exception>
     public void EnsureTransitions(IReadOnlyList<LifecycleTransition> transitions)

@@ -5,7 +5,7 @@ namespace Dravonix.Sdk.ObjectStorage;
 
 /// <summary>
 /// Shared identifier validation so every web-storage arm publishes the same closed
-/// bucket-id grammar (REQ-OS-032).
+/// bucket-id grammar.
 /// </summary>
 public static class StorageIdentifiers
 {

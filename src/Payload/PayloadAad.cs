@@ -1,9 +1,9 @@
 namespace Dravonix.Sdk.ObjectStorage.Payload;
 
 /// <summary>
-/// Canonical associated-data builder for the stream-encrypted payload arm (REQ-NP-042). The AAD
+/// Canonical associated-data builder for the stream-encrypted payload arm. The AAD
 /// is derived deterministically from typed SDK-owned fields, so no caller can supply a forged AAD
-/// or an unsupported variant (REQ-NP-045).
+/// or an unsupported variant.
 /// </summary>
 /// <remarks>
 /// Multipart and direct-put payloads use distinct canonical labels and length-framed encodings so
@@ -12,20 +12,20 @@ namespace Dravonix.Sdk.ObjectStorage.Payload;
 /// </remarks>
 public static class PayloadAad
 {
-    /// <summary>Domain-separation label for multipart payload AAD (REQ-NP-042/078).</summary>
+    /// <summary>Domain-separation label for multipart payload AAD.</summary>
     public const string MultipartLabel = "DRAVONIX-PAYLOAD-AAD-2";
 
-    /// <summary>Domain-separation label for direct-put payload AAD (REQ-NP-042/107).</summary>
+    /// <summary>Domain-separation label for direct-put payload AAD.</summary>
     public const string DirectLabel = "DRAVONIX-PAYLOAD-AAD-DIRECT-2";
 
-    /// <summary>Pre-migration multipart label that v1 must continue to verify (REQ-DM-Q001).</summary>
+    /// <summary>Pre-migration multipart label that v1 must continue to verify.</summary>
     public const string SupersededV1Label = "DRAVONIX-PAYLOAD-AAD-1";
 
     /// <summary>
     /// Builds the canonical associated data from typed SDK fields. Optional fields are
-    /// written as length-framed entries (REQ-NP-042).
+    /// written as length-framed entries.
     /// </summary>
-    /// <param name="context">The SDK-owned typed payload context (REQ-NP-045).</param>
+    /// <param name="context">The SDK-owned typed payload context.</param>
     /// <returns>The canonical AAD bytes.</returns>
     /// <exception cref="PayloadFormatException">Thrown when the context selects an unsupported AAD kind.</exception>
     public static byte[] Build(in PayloadAadContext context)

@@ -2,12 +2,12 @@ namespace Dravonix.Sdk.ObjectStorage.Payload;
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 
-/// <summary>Verifies the envelope and egresses plaintext authenticated chunk by chunk (§8, §12, §16.4).</summary>
+/// <summary>Verifies the envelope and egresses plaintext authenticated chunk by chunk.</summary>
 public static class PayloadAuthenticatedReader
 {
     /// <summary>
     /// Verifies the envelope, resolves keys once, and returns a stream that decrypts and authenticates
-    /// only the chunks overlapping <paramref name="rangeStart"/>..<paramref name="rangeEnd"/> (§8, §12).
+    /// only the chunks overlapping <paramref name="rangeStart"/>..<paramref name="rangeEnd"/>.
     /// </summary>
     public static async Task<Stream> OpenAsync(
         IPayloadKeyEnvelopeSeam seam, StorageScope scope, string physicalRegion,
@@ -27,10 +27,10 @@ public static class PayloadAuthenticatedReader
         envelope.Validate();
         var geometry = PayloadMultipartGeometry.For(envelope);
 
-        // §9.4/§10.4: the commitment key is required only for multipart objects; a direct-PUT object
+        // The commitment key is required only for multipart objects; a direct-PUT object
         // never unwraps it. Resolved by failure-closed unwrap, and the recomputed ManifestMac is
         // verified before any chunk is trusted: a plausible length, ChunkFinal subset or missing part
-        // cannot select a truncated or selectively downgraded multipart object (§14.4.1, §18.3).
+        // cannot select a truncated or selectively downgraded multipart object.
         if (envelope.IsMultipart)
         {
             byte[] commitmentKey;
@@ -68,7 +68,7 @@ public static class PayloadAuthenticatedReader
             }
         }
 
-        // The stored header must agree with the envelope it travels with (§10.5).
+        // The stored header must agree with the envelope it travels with.
         var header = new byte[58];
         // The header is always read from position 0, regardless of where the caller left the
         // stream.
@@ -97,7 +97,7 @@ public static class PayloadAuthenticatedReader
                 .ConfigureAwait(false);
 
             // Authenticate every chunk overlapping the requested range before the caller sees its first byte:
-            // an integrity failure must end the stream entirely (§16.4), never surface mid-egress after a prefix.
+            // an integrity failure must end the stream entirely, never surface mid-egress after a prefix.
             await PreflightAsync(scope, physicalRegion, envelope, geometry, stored, deks, rangeStart, rangeEnd, ct)
                 .ConfigureAwait(false);
         }
@@ -116,7 +116,7 @@ public static class PayloadAuthenticatedReader
         PayloadEnvelope envelope, PayloadMultipartGeometry geometry,
         long rangeStart, long rangeEnd, Dictionary<int, byte[]> deks, CancellationToken ct)
     {
-        // A zero-length request authenticates the whole stream and needs no part key (§12). Guard relative
+        // A zero-length request authenticates the whole stream and needs no part key. Guard relative
         // start-after-end (encoded as rangeEnd == rangeStart - 1), which would otherwise select a chunk.
         if (rangeEnd < rangeStart)
         {
@@ -190,8 +190,8 @@ public static class PayloadAuthenticatedReader
         var plaintext = new byte[1048576];
         var tag = new byte[16];
         var nonce = new byte[12];
-        // No caching and no cross-request memoisation (§12): every chunk is read and authenticated again.
-        // Every authenticated tag also extends the chunk-tag transcript (§10.4): a whole-object range walks
+        // No caching and no cross-request memoisation: every chunk is read and authenticated again.
+        // Every authenticated tag also extends the chunk-tag transcript: a whole-object range walks
         // the complete stored stream, so its finished commitment is checked against the envelope before the
         // first plaintext byte can leave the decorator.
         var commitment = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -215,7 +215,7 @@ public static class PayloadAuthenticatedReader
                 await ReadExactlyAsync(stored, ciphertext.AsMemory(0, (int)chunkLength), ct).ConfigureAwait(false);
                 await ReadExactlyAsync(stored, tag, ct).ConfigureAwait(false);
 
-                // The nonce is recomputed, never read from storage alone (§11.2, §14.1).
+                // The nonce is recomputed, never read from storage alone.
                 if (!PayloadNonce.Derive(binding.PartNumber, geometry.ChunkOrdinalInPart(binding, index), envelope.Generation)
                     .AsSpan().SequenceEqual(nonce))
                 {
@@ -237,8 +237,8 @@ public static class PayloadAuthenticatedReader
                 }
                 catch (CryptographicException)
                 {
-                    // The exception must never carry keys, nonces, or plaintext from the failing attempt (§16.1),
-                    // and the destination region holds no trusted plaintext (§16.4).
+                    // The exception must never carry keys, nonces, or plaintext from the failing attempt,
+                    // and the destination region holds no trusted plaintext.
                     throw new PayloadIntegrityException($"Chunk {index} failed authentication.");
                 }
 
@@ -489,7 +489,7 @@ public static class PayloadAuthenticatedReader
 
         private void LoadChunk(long index)
         {
-            // Whatever the current chunk holds is discarded before a new one is decrypted (§12).
+            // Whatever the current chunk holds is discarded before a new one is decrypted.
             if (_chunkIndex >= 0)
             {
                 CryptographicOperations.ZeroMemory(_plaintext.AsSpan(0, (int)_chunkLength));
@@ -520,7 +520,7 @@ public static class PayloadAuthenticatedReader
                 _ciphers[binding.PartNumber] = part;
             }
 
-            // Decrypt straight into the chunk buffer: the ciphertext never reaches the caller (§16.9).
+            // Decrypt straight into the chunk buffer: the ciphertext never reaches the caller.
             part.Decrypt(_nonce, _ciphertext.AsSpan(0, (int)chunkLength), _tag, _plaintext.AsSpan(0, (int)chunkLength), aad);
             CryptographicOperations.ZeroMemory(_ciphertext.AsSpan(0, (int)chunkLength));
 

@@ -20,15 +20,15 @@ namespace Dravonix.Sdk.ObjectStorage.Payload;
 ///
 /// Invariants this class guarantees:
 /// <list type="bullet">
-/// <item><description>P3: an object is published only after every part is staged and
+/// <item><description>An object is published only after every part is staged and
 /// the whole part list validates with no gaps, duplicates, overlaps or reorder; on any
 /// failure no object version is returned.</description></item>
-/// <item><description>P5: per-object part count, per-part bytes, per-part chunk count
-/// and <c>I_rewrite &lt;= 2^24</c> are enforced before staging.</description></item>
-/// <item><description>P7: retries are idempotent exact matches by part number and
+/// <item><description>Per-object part count, per-part bytes, per-part chunk count
+/// and the object's chunk count (at most 2^24) are enforced before staging.</description></item>
+/// <item><description>Retries are idempotent exact matches by part number and
 /// content identity; a different part for the same number is rejected without changing
 /// the staged part.</description></item>
-/// <item><description>P8: replay of staged parts under a new upload id, and part
+/// <item><description>Replay of staged parts under a new upload id, and part
 /// encryption or completion after abort, are rejected; the staged state is otherwise
 /// unchanged.</description></item>
 /// </list>
@@ -393,7 +393,7 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
     ///
     /// On success the staged parts are removed so the upload cannot be completed or
     /// aborted afterwards. On any failure no object version is returned and the staged
-    /// parts remain (P3) until explicitly aborted by the caller.
+    /// parts remain until explicitly aborted by the caller.
     /// </summary>
     public async Task<PayloadEnvelope> CompleteAsync(
         IReadOnlyList<PayloadPartRef> submitted,
