@@ -52,7 +52,7 @@ public static class PayloadAuthenticatedReader
             {
                 // The 32-byte check sits inside the try, so the finally zeroes the key whether the
                 // length check or Verify throws.
-                if (commitmentKey.Length != 32)
+                if (commitmentKey.Length != QualifiedPayloadProfile.Aes256KeyLength)
                 {
                     throw new PayloadKeySeamException("The unwrapped commitment key has an invalid length; the read is denied.");
                 }
@@ -69,7 +69,7 @@ public static class PayloadAuthenticatedReader
         }
 
         // The stored header must agree with the envelope it travels with.
-        var header = new byte[58];
+        var header = new byte[PayloadFrameFormat.HeaderLength];
         // The header is always read from position 0, regardless of where the caller left the
         // stream.
         stored.Position = 0;
@@ -137,7 +137,7 @@ public static class PayloadAuthenticatedReader
                 dek = await seam.UnwrapDekAsync(scope, physicalRegion, binding.Key, binding.WrappedDek, ct)
                     .ConfigureAwait(false)
                     ?? throw new PayloadKeySeamException("The payload key boundary returned no DEK.");
-                if (dek.Length != 32)
+                if (dek.Length != QualifiedPayloadProfile.Aes256KeyLength)
                 {
                     throw new PayloadKeySeamException("The unwrapped DEK has an invalid length; the read is denied.");
                 }
@@ -186,10 +186,10 @@ public static class PayloadAuthenticatedReader
 
         // These buffers are 1 MiB. A chunkLength above 1048576 would make the slices below throw
         // instead of reading.
-        var ciphertext = new byte[1048576];
-        var plaintext = new byte[1048576];
-        var tag = new byte[16];
-        var nonce = new byte[12];
+        var ciphertext = new byte[PayloadFrameFormat.ChunkSizeBytes];
+        var plaintext = new byte[PayloadFrameFormat.ChunkSizeBytes];
+        var tag = new byte[PayloadFrameFormat.GcmTagBytes];
+        var nonce = new byte[PayloadFrameFormat.GcmNonceBytes];
         // No caching and no cross-request memoisation: every chunk is read and authenticated again.
         // Every authenticated tag also extends the chunk-tag transcript: a whole-object range walks
         // the complete stored stream, so its finished commitment is checked against the envelope before the
@@ -229,7 +229,7 @@ public static class PayloadAuthenticatedReader
                     // the tag size in bytes and must match the stored tag.
                     if (!ciphers.TryGetValue(binding.PartNumber, out var part))
                     {
-                        part = new AesGcm(bindingDek, 16);
+                        part = new AesGcm(bindingDek, PayloadFrameFormat.GcmTagBytes);
                         ciphers[binding.PartNumber] = part;
                     }
 
@@ -330,7 +330,7 @@ public static class PayloadAuthenticatedReader
         // Header layout, all big-endian: 8-byte magic, 2-byte version, 4-byte chunk size, 4-byte
         // chunk count, 8-byte length. That covers bytes 0..25. The remaining bytes of the 58-byte
         // header are not compared here.
-        if (!header[..8].SequenceEqual(PayloadFrameFormat.EnvelopeMagic))
+        if (!header[..PayloadFrameFormat.MagicLength].SequenceEqual(PayloadFrameFormat.EnvelopeMagic))
         {
             throw new PayloadFormatException("The stored header magic does not match.");
         }
@@ -392,10 +392,10 @@ public static class PayloadAuthenticatedReader
         private readonly PayloadMultipartGeometry _geometry;
         private readonly System.IO.Stream _stored;
         private readonly Dictionary<int, byte[]> _deks;
-        private readonly byte[] _ciphertext = new byte[1048576];
-        private readonly byte[] _plaintext = new byte[1048576];
-        private readonly byte[] _tag = new byte[16];
-        private readonly byte[] _nonce = new byte[12];
+        private readonly byte[] _ciphertext = new byte[PayloadFrameFormat.ChunkSizeBytes];
+        private readonly byte[] _plaintext = new byte[PayloadFrameFormat.ChunkSizeBytes];
+        private readonly byte[] _tag = new byte[PayloadFrameFormat.GcmTagBytes];
+        private readonly byte[] _nonce = new byte[PayloadFrameFormat.GcmNonceBytes];
         private readonly Dictionary<int, AesGcm> _ciphers = [];
         private readonly long _start;
         private readonly long _length;
@@ -516,7 +516,7 @@ public static class PayloadAuthenticatedReader
             byte[] aad = PayloadAuthenticatedReader.BuildAad(_scope, _physicalRegion, _envelope, _geometry, binding, index, chunkLength);
             if (!_ciphers.TryGetValue(binding.PartNumber, out var part))
             {
-                part = new AesGcm(dek, 16);
+                part = new AesGcm(dek, PayloadFrameFormat.GcmTagBytes);
                 _ciphers[binding.PartNumber] = part;
             }
 

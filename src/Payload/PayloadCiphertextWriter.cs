@@ -6,15 +6,15 @@ namespace Dravonix.Sdk.ObjectStorage.Payload;
 /// <summary>Writes a sealed ciphertext payload and returns its committed envelope.</summary>
 public static class PayloadCiphertextWriter
 {
-    private const int DekBytes = 32;
-    private const int ChunkBytes = 1048576;
-    private const int TagBytes = 16;
-    private const int NonceBytes = 12;
+    private const int DekBytes = QualifiedPayloadProfile.Aes256KeyLength;
+    private const int ChunkBytes = PayloadFrameFormat.ChunkSizeBytes;
+    private const int TagBytes = PayloadFrameFormat.GcmTagBytes;
+    private const int NonceBytes = PayloadFrameFormat.GcmNonceBytes;
     /// <summary>
     /// 58 bytes = 8 magic + 2 version + 4 chunk size + 4 chunk count + 8 plaintext length + 32
     /// commitment.
     /// </summary>
-    private const int HeaderBytes = 58;
+    private const int HeaderBytes = PayloadFrameFormat.HeaderLength;
     /// <summary>
     /// 26 = 8 + 2 + 4 + 4 + 8, the bytes in front of the commitment slot in the header.
     /// </summary>
@@ -148,8 +148,8 @@ public static class PayloadCiphertextWriter
 
             return new PayloadEnvelope
             {
-                FormatVersion = 2,
-                ProfileId = "PAYLOAD-AEAD-DIRECT-2",
+                FormatVersion = PayloadWireProfile.Version,
+                ProfileId = PayloadWireProfile.DirectProfileId,
                 ChunkSize = ChunkBytes,
                 Generation = generation,
                 CommittedLength = plaintextLength,
@@ -227,7 +227,7 @@ public static class PayloadCiphertextWriter
                     ? new PayloadAadContext
                     {
                         Kind = PayloadAadKind.DirectPut,
-                        ProfileVersion = 2u,
+                        ProfileVersion = PayloadWireProfile.Version,
                         Scope = scope,
                         PhysicalRegion = physicalRegion,
                         ObjectId = objectId,
@@ -244,7 +244,7 @@ public static class PayloadCiphertextWriter
                     : new PayloadAadContext
                     {
                         Kind = PayloadAadKind.Multipart,
-                        ProfileVersion = 2u,
+                        ProfileVersion = PayloadWireProfile.Version,
                         Scope = scope,
                         PhysicalRegion = physicalRegion,
                         ObjectId = objectId,
@@ -308,7 +308,7 @@ public static class PayloadCiphertextWriter
     internal static void WriteHeader(Stream destination, long chunkCount, long objectLength, ReadOnlySpan<byte> commitment)
     {
         // 32 bytes is the SHA-256 size of the tag commitment and the width of the header slot.
-        if (commitment.Length != 32)
+        if (commitment.Length != PayloadFrameFormat.EtagCommitmentLength)
         {
             throw new PayloadFormatException("The chunk-tag commitment must be exactly 32 bytes.");
         }
@@ -323,7 +323,7 @@ public static class PayloadCiphertextWriter
         // zeros when no commitment is passed.
         header.Clear();
         PayloadFrameFormat.EnvelopeMagic.CopyTo(header);
-        BinaryPrimitives.WriteUInt16BigEndian(header[8..], 2);
+        BinaryPrimitives.WriteUInt16BigEndian(header[8..], PayloadWireProfile.Version);
         BinaryPrimitives.WriteUInt32BigEndian(header[10..], ChunkBytes);
         // The chunk count field is 32 bits wide in the header.
         BinaryPrimitives.WriteUInt32BigEndian(header[14..], (uint)chunkCount);

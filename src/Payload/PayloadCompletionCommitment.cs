@@ -97,7 +97,7 @@ public static class PayloadCompletionCommitment
         // from other encodings or versions never collide.
         PayloadCanonical.WriteString(buffer, Label);
         // 2 is the payload format version, the same value written into the ciphertext header.
-        PayloadCanonical.WriteUInt32(buffer, 2u);
+        PayloadCanonical.WriteUInt32(buffer, PayloadWireProfile.Version);
         PayloadCanonical.WriteString(buffer, Algorithm);
         PayloadCanonical.WriteUInt32(buffer, Version);
         PayloadCanonical.WriteString(buffer, scope.Tenant);

@@ -130,7 +130,7 @@ public sealed record PayloadEnvelope
     /// </summary>
     public void Validate()
     {
-        if (FormatVersion != 2)
+        if (FormatVersion != PayloadWireProfile.Version)
         {
             throw new PayloadFormatException(
                 $"Envelope format version {FormatVersion} is not supported (v2 only; pre-v2 envelopes fail closed by design).");
@@ -138,10 +138,10 @@ public sealed record PayloadEnvelope
 
         // The chunk size is pinned. Any other value, including zero, is rejected before the count
         // and length checks run.
-        if (ChunkSize != 1048576)
+        if (ChunkSize != PayloadFrameFormat.ChunkSizeFieldValue)
         {
             throw new PayloadFormatException(
-                $"Envelope chunk size {ChunkSize} is not supported (v2 allows only {1048576}).");
+                $"Envelope chunk size {ChunkSize} is not supported (v2 allows only {PayloadFrameFormat.ChunkSizeFieldValue}).");
         }
 
         if (CommittedLength < 0)
@@ -178,10 +178,10 @@ public sealed record PayloadEnvelope
 
     private void ValidateDirectPutEnvelope()
     {
-        if (!string.Equals(ProfileId, "PAYLOAD-AEAD-DIRECT-2", StringComparison.Ordinal))
+        if (!string.Equals(ProfileId, PayloadWireProfile.DirectProfileId, StringComparison.Ordinal))
         {
             throw new PayloadFormatException(
-                $"A direct-PUT envelope must carry the '{"PAYLOAD-AEAD-DIRECT-2"}' profile (got '{ProfileId}').");
+                $"A direct-PUT envelope must carry the '{PayloadWireProfile.DirectProfileId}' profile (got '{ProfileId}').");
         }
 
         if (PartNumber != 0)
@@ -233,10 +233,10 @@ public sealed record PayloadEnvelope
 
     private void ValidateMultipartEnvelope()
     {
-        if (!string.Equals(ProfileId, "PAYLOAD-AEAD-MULTIPART-2", StringComparison.Ordinal))
+        if (!string.Equals(ProfileId, PayloadWireProfile.MultipartProfileId, StringComparison.Ordinal))
         {
             throw new PayloadFormatException(
-                $"A multipart envelope must carry the '{"PAYLOAD-AEAD-MULTIPART-2"}' profile (got '{ProfileId}').");
+                $"A multipart envelope must carry the '{PayloadWireProfile.MultipartProfileId}' profile (got '{ProfileId}').");
         }
 
         if (PartNumber != 0)
@@ -271,16 +271,16 @@ public sealed record PayloadEnvelope
                 "A multipart object envelope requires a 32-byte part manifest digest.");
         }
 
-        if (!string.Equals(CommitmentAlgorithm, "HMAC-SHA-256", StringComparison.Ordinal))
+        if (!string.Equals(CommitmentAlgorithm, PayloadCompletionCommitment.Algorithm, StringComparison.Ordinal))
         {
             throw new PayloadFormatException(
-                $"A multipart envelope requires the pinned '{"HMAC-SHA-256"}' commitment algorithm (got '{CommitmentAlgorithm ?? "none"}').");
+                $"A multipart envelope requires the pinned '{PayloadCompletionCommitment.Algorithm}' commitment algorithm (got '{CommitmentAlgorithm ?? "none"}').");
         }
 
-        if (CommitmentVersion != 1)
+        if (CommitmentVersion != PayloadCompletionCommitment.Version)
         {
             throw new PayloadFormatException(
-                $"A multipart envelope requires commitment version {1} (got {CommitmentVersion}); algorithm agility is a deliberate, versioned change.");
+                $"A multipart envelope requires commitment version {PayloadCompletionCommitment.Version} (got {CommitmentVersion}); algorithm agility is a deliberate, versioned change.");
         }
 
         if (CommitmentKey is null)
@@ -293,10 +293,10 @@ public sealed record PayloadEnvelope
             throw new PayloadFormatException("A multipart envelope requires the wrapped commitment key.");
         }
 
-        if (ManifestMac is null || ManifestMac.Length != 32)
+        if (ManifestMac is null || ManifestMac.Length != PayloadCompletionCommitment.MacLength)
         {
             throw new PayloadFormatException(
-                $"A multipart envelope requires a {32}-byte keyed manifest MAC.");
+                $"A multipart envelope requires a {PayloadCompletionCommitment.MacLength}-byte keyed manifest MAC.");
         }
 
         // These calls are reached only after both values were proven non-null above.

@@ -70,7 +70,7 @@ public static class PayloadFrameFormat
     };
 
     /// <summary>The single permitted chunk-size value inside the envelope.</summary>
-    public const int ChunkSizeFieldValue = 1 * 1024 * 1024;
+    public const int ChunkSizeFieldValue = ChunkSizeBytes;
 
     /// <summary>Magic field length: 7-byte prefix + version byte.</summary>
     public const int MagicLength = 8;
@@ -156,9 +156,9 @@ public static class PayloadFrameFormat
             throw new PayloadFormatException("A multipart object must carry at least one part.");
         }
 
-        if (parts.Count > 10_000)
+        if (parts.Count > PayloadMultipartUpload.MaxParts)
         {
-            throw new PayloadFormatException($"A multipart object carries {parts.Count} parts; the limit is 10000.");
+            throw new PayloadFormatException($"A multipart object carries {parts.Count} parts; the limit is {PayloadMultipartUpload.MaxParts}.");
         }
 
         long totalChunks = 0;

@@ -93,10 +93,10 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
                 $"Part size {partSizeBytes} exceeds the {MaxPartBytes}-byte limit.");
         }
 
-        if (PayloadFrameFormat.ChunkCount(declaredObjectLength) > 16_777_216L)
+        if (PayloadFrameFormat.ChunkCount(declaredObjectLength) > PayloadFrameFormat.MaxChunksPerObject)
         {
             throw new PayloadFormatException(
-                $"Declared object length requires more than {16_777_216L} chunks.");
+                $"Declared object length requires more than {PayloadFrameFormat.MaxChunksPerObject} chunks.");
         }
 
         // Ceiling division of declared length by part size. For example, 12 MiB with 5 MiB parts
@@ -301,7 +301,7 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
                         FirstChunkIndex = 0,
                         ChunkCount = chunkCount,
                         PlaintextLength = plaintextLength,
-                        StoredLength = PayloadFrameFormat.StoredSize(plaintextLength) - 58,
+                        StoredLength = PayloadFrameFormat.StoredSize(plaintextLength) - PayloadFrameFormat.HeaderLength,
                         DekId = dekId,
                         Key = sealedDek.Key,
                         WrappedDek = sealedDek.Wrapped,
@@ -495,9 +495,9 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
 
                 var envelope = new PayloadEnvelope
                 {
-                    FormatVersion = 2,
-                    ProfileId = "PAYLOAD-AEAD-MULTIPART-2",
-                    ChunkSize = 1024 * 1024,
+                    FormatVersion = PayloadWireProfile.Version,
+                    ProfileId = PayloadWireProfile.MultipartProfileId,
+                    ChunkSize = PayloadFrameFormat.ChunkSizeFieldValue,
                     Generation = _generation,
                     CommittedLength = totalLength,
                     ChunkCount = totalChunks,
@@ -508,8 +508,8 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
                     UploadId = UploadId,
                     Parts = ordered,
                     PartManifestDigest = PayloadPartManifest.ComputeManifestDigest(ordered),
-                    CommitmentAlgorithm = "HMAC-SHA-256",
-                    CommitmentVersion = 1,
+                    CommitmentAlgorithm = PayloadCompletionCommitment.Algorithm,
+                    CommitmentVersion = PayloadCompletionCommitment.Version,
                     CommitmentKey = sealedCommitment.Key,
                     WrappedCommitmentKey = sealedCommitment.Wrapped,
                     ManifestMac = manifestMac
@@ -609,10 +609,10 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
                 $"Part {partNumber} length {plaintextLength} exceeds the {MaxPartBytes}-byte part limit.");
         }
 
-        if (PayloadFrameFormat.ChunkCount(plaintextLength) > 16_777_216L)
+        if (PayloadFrameFormat.ChunkCount(plaintextLength) > PayloadFrameFormat.MaxChunksPerObject)
         {
             throw new PayloadFormatException(
-                $"Part {partNumber} requires more than {16_777_216L} chunks.");
+                $"Part {partNumber} requires more than {PayloadFrameFormat.MaxChunksPerObject} chunks.");
         }
     }
 
@@ -646,10 +646,10 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
         }
 
         // The cap is 16,777,216 chunks (2^24) for the whole object, not per part.
-        if (cursor > 16_777_216L)
+        if (cursor > PayloadFrameFormat.MaxChunksPerObject)
         {
             throw new PayloadFormatException(
-                $"Staged parts require {cursor} chunks, above the {16_777_216L} cap.");
+                $"Staged parts require {cursor} chunks, above the {PayloadFrameFormat.MaxChunksPerObject} cap.");
         }
 
         return origin;
@@ -834,8 +834,8 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
         {
             using var commitment = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var skip = ArrayPool<byte>.Shared.Rent(81920);
-            var tag = new byte[16];
-            var nonceBuffer = new byte[12];
+            var tag = new byte[PayloadFrameFormat.GcmTagBytes];
+            var nonceBuffer = new byte[PayloadFrameFormat.GcmNonceBytes];
 
             try
             {
@@ -850,7 +850,7 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
                     ct.ThrowIfCancellationRequested();
 
                     // The cast is within range because the value is capped at 1 MiB.
-                    var chunkLength = (int)Math.Min(1024 * 1024, remainingPlaintext);
+                    var chunkLength = (int)Math.Min(PayloadFrameFormat.ChunkSizeBytes, remainingPlaintext);
 
                     // Reached when the declared chunk count is larger than the plaintext needs;
                     // the opposite case is caught after the loop.
@@ -861,7 +861,7 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
                     }
 
                     await ReadExactlyAsync(source, nonceBuffer, ct).ConfigureAwait(false);
-                    consumed += 12;
+                    consumed += PayloadFrameFormat.GcmNonceBytes;
 
                     // The expected nonce uses the chunk ordinal within the part, starting at 0 for
                     // every part, not the global chunk index.
@@ -876,7 +876,7 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
                     consumed += chunkLength;
 
                     await ReadExactlyAsync(source, tag, ct).ConfigureAwait(false);
-                    consumed += 16;
+                    consumed += PayloadFrameFormat.GcmTagBytes;
 
                     // Each tag feeds both the per-part commitment and the object-wide hash.
                     // Because parts are visited in part-number order, reordering parts changes the
@@ -1005,7 +1005,7 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
         }
 
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = ArrayPool<byte>.Shared.Rent(1024 * 1024);
+        var buffer = ArrayPool<byte>.Shared.Rent(PayloadFrameFormat.ChunkSizeBytes);
 
         try
         {

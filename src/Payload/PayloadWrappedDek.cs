@@ -25,12 +25,12 @@ public sealed record PayloadWrappedDek
     {
         // Anything under 16 bytes is treated as truncated, because the ciphertext carries its
         // authentication tag. The nonce must be exactly 12 bytes.
-        if (Ciphertext is null || Ciphertext.Length < 16)
+        if (Ciphertext is null || Ciphertext.Length < PayloadFrameFormat.GcmTagBytes)
         {
             throw new PayloadFormatException("Wrapped DEK ciphertext is missing or truncated.");
         }
 
-        if (Nonce is null || Nonce.Length != 12)
+        if (Nonce is null || Nonce.Length != PayloadFrameFormat.GcmNonceBytes)
         {
             throw new PayloadFormatException("Wrapped DEK nonce must be exactly 96 bits.");
         }
