@@ -264,7 +264,6 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
                 // With a key boundary configured, payload bytes pass through the encrypting writer;
                 // metadata stays plaintext. The quota check runs against the staged payload byte
                 // count, so for encrypted objects the framing overhead counts against the cap.
-                ObjectMeta meta;
                 if (_encrypt)
                 {
                     var (stored, encrypted, envelope) = await EncryptToTempAsync(c.Scope, bucket, key, tmp, content, o, defaultTier, ct).ConfigureAwait(false);
@@ -278,7 +277,7 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
                     // below removes the partial staged file.
                     var staged = await CopyLimited(content, tmp, ct, _limits.MaxObjectSizeBytes).ConfigureAwait(false);
                     if (CheckQuota(c.Scope, staged - replaced) is { } full) return ProviderOperationResult<PutObjectResult>.Failure(full);
-                    meta = new() { ETag = Etag(tmp), Tier = defaultTier, Metadata = o.Metadata, LastModified = DateTimeOffset.UtcNow };
+                    var meta = new ObjectMeta { ETag = Etag(tmp), Tier = defaultTier, Metadata = o.Metadata, LastModified = DateTimeOffset.UtcNow };
                     await CommitPayloadAndMetadata(c.Scope, bucket, key, tmp, meta, ct).ConfigureAwait(false);
                 }
                 // Metadata is read back while the object lock is still held, so the response

@@ -136,7 +136,7 @@ public sealed class StorageIpRange
             var bitsLeft = prefixLength - (i * 8);
             masked[i] = bitsLeft >= 8 ? address[i]
                 : bitsLeft <= 0 ? (byte)0
-                : (byte)(address[i] & (byte)(0xff << (8 - bitsLeft)));
+                : (byte)(address[i] & (0xff << (8 - bitsLeft)));
         }
 
         return masked;

@@ -11,13 +11,13 @@ public static class PayloadAuthenticatedReader
     /// </summary>
     public static async Task<Stream> OpenAsync(
         IPayloadKeyEnvelopeSeam seam, StorageScope scope, string physicalRegion,
-        PayloadEnvelope envelope, System.IO.Stream stored, long rangeStart, long rangeEnd,
+        PayloadEnvelope envelope, Stream stored, long rangeStart, long rangeEnd,
         CancellationToken ct = default)
     {
-        System.ArgumentNullException.ThrowIfNull(seam);
-        System.ArgumentNullException.ThrowIfNull(scope);
-        System.ArgumentNullException.ThrowIfNull(envelope);
-        System.ArgumentNullException.ThrowIfNull(stored);
+        ArgumentNullException.ThrowIfNull(seam);
+        ArgumentNullException.ThrowIfNull(scope);
+        ArgumentNullException.ThrowIfNull(envelope);
+        ArgumentNullException.ThrowIfNull(stored);
         // Seeking is required because the header and every chunk are read from absolute positions.
         if (!stored.CanSeek || !stored.CanRead)
         {
@@ -173,7 +173,7 @@ public static class PayloadAuthenticatedReader
 
     private static async Task PreflightAsync(
         StorageScope scope, string physicalRegion, PayloadEnvelope envelope,
-        PayloadMultipartGeometry geometry, System.IO.Stream stored,
+        PayloadMultipartGeometry geometry, Stream stored,
         Dictionary<int, byte[]> deks, long rangeStart, long rangeEnd, CancellationToken ct)
     {
         long firstChunk = geometry.ChunkIndexForPlaintextOffset(rangeStart);
@@ -345,7 +345,7 @@ public static class PayloadAuthenticatedReader
             throw new PayloadFormatException("The stored header chunk size disagrees with the envelope.");
         }
 
-        if ((long)BinaryPrimitives.ReadUInt32BigEndian(header[14..]) != envelope.ChunkCount)
+        if (BinaryPrimitives.ReadUInt32BigEndian(header[14..]) != envelope.ChunkCount)
         {
             throw new PayloadFormatException("The stored header chunk count disagrees with the envelope.");
         }
@@ -356,7 +356,7 @@ public static class PayloadAuthenticatedReader
         }
     }
 
-    private static async Task ReadExactlyAsync(System.IO.Stream source, Memory<byte> buffer, CancellationToken ct)
+    private static async Task ReadExactlyAsync(Stream source, Memory<byte> buffer, CancellationToken ct)
     {
         int total = 0;
         // ReadAsync may return fewer bytes than asked, so it loops. A zero-byte read means the
@@ -390,7 +390,7 @@ public static class PayloadAuthenticatedReader
         private readonly string _physicalRegion;
         private readonly PayloadEnvelope _envelope;
         private readonly PayloadMultipartGeometry _geometry;
-        private readonly System.IO.Stream _stored;
+        private readonly Stream _stored;
         private readonly Dictionary<int, byte[]> _deks;
         private readonly byte[] _ciphertext = new byte[PayloadFrameFormat.ChunkSizeBytes];
         private readonly byte[] _plaintext = new byte[PayloadFrameFormat.ChunkSizeBytes];
@@ -407,7 +407,7 @@ public static class PayloadAuthenticatedReader
 
         public PayloadPlaintextReadStream(
             StorageScope scope, string physicalRegion, PayloadEnvelope envelope,
-            PayloadMultipartGeometry geometry, System.IO.Stream stored,
+            PayloadMultipartGeometry geometry, Stream stored,
             Dictionary<int, byte[]> deks, long start, long length)
         {
             _scope = scope;

@@ -209,7 +209,7 @@ public static class PayloadCiphertextWriter
         {
             using var aes = new AesGcm(dek, TagBytes);
             var remaining = declaredLength;
-            for (long i = 0; i < chunkCount; i++)
+            for (long chunkIndex = 0; chunkIndex < chunkCount; chunkIndex++)
             {
                 ct.ThrowIfCancellationRequested();
                 // Only the last chunk can be shorter. For example, 2621440 bytes gives 1048576,
@@ -219,7 +219,6 @@ public static class PayloadCiphertextWriter
                 await ReadExactlyAsync(plaintext, buffer.AsMemory(0, chunkLength), ct).ConfigureAwait(false);
                 contentHash?.AppendData(buffer.AsSpan(0, chunkLength));
 
-                var chunkIndex = i;
                 // A direct PUT always feeds part number 0 into the nonce. The chunk index and
                 // generation keep nonces distinct under one DEK.
                 PayloadNonce.Write(nonce, kind == PayloadAadKind.DirectPut ? 0 : partNumber, chunkIndex, generation);
@@ -257,7 +256,7 @@ public static class PayloadCiphertextWriter
                         PartLength = declaredLength,
                         ChunkOrdinalInPart = chunkIndex,
                         ChunkLength = chunkLength,
-                        IsPartFinalChunk = i == chunkCount - 1,
+                        IsPartFinalChunk = chunkIndex == chunkCount - 1,
                     };
                 // The AAD binds chunk index, length and object identity, so a reordered, moved or
                 // truncated chunk fails authentication.

@@ -2,7 +2,6 @@ using System;
 using System.Buffers;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using Dravonix.Sdk.ObjectStorage.Payload;
 
 namespace Dravonix.Sdk.ObjectStorage.Payload;
 

@@ -2,7 +2,6 @@ using System;
 using System.Buffers;
 using System.Security.Cryptography;
 using System.Collections.Generic;
-using Dravonix.Sdk.ObjectStorage.Payload;
 
 namespace Dravonix.Sdk.ObjectStorage.Payload;
 
@@ -106,7 +105,7 @@ public static class PayloadFrameFormat
     {
         // Example: for a 2,621,440-byte object, index 2 gives (2097152, 524288) and index 3 gives
         // (3145728, 0).
-        long offset = index * (long)ChunkSizeBytes;
+        long offset = index * ChunkSizeBytes;
         if (offset >= objectLength)
         {
             return (offset, 0);

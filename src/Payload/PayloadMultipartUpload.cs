@@ -250,8 +250,7 @@ public sealed class PayloadMultipartUpload : IAsyncDisposable
 
             try
             {
-                var sealed_ = await _seam.WrapDekAsync(_scope, _physicalRegion, dek, ct).ConfigureAwait(false);
-                sealedDek = sealed_ ?? throw new PayloadKeySeamException(
+                sealedDek = await _seam.WrapDekAsync(_scope, _physicalRegion, dek, ct).ConfigureAwait(false) ?? throw new PayloadKeySeamException(
                     "The payload key boundary returned no wrapped DEK.", null);
                 sealedDek.Key.Validate();
                 sealedDek.Wrapped.Validate();
