@@ -266,9 +266,9 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
                 // count, so for encrypted objects the framing overhead counts against the cap.
                 if (_encrypt)
                 {
-                    var (stored, encrypted, envelope) = await EncryptToTempAsync(c.Scope, bucket, key, tmp, content, o, defaultTier, ct).ConfigureAwait(false);
+                    var (stored, meta, envelope) = await EncryptToTempAsync(c.Scope, bucket, key, tmp, content, o, defaultTier, ct).ConfigureAwait(false);
                     if (CheckQuota(c.Scope, stored - replaced) is { } encryptedFull) return ProviderOperationResult<PutObjectResult>.Failure(encryptedFull);
-                    await CommitEncryptedPayloadAndMetadata(c.Scope, bucket, key, tmp, encrypted, envelope, ct).ConfigureAwait(false);
+                    await CommitEncryptedPayloadAndMetadata(c.Scope, bucket, key, tmp, meta, envelope, ct).ConfigureAwait(false);
                 }
                 else
                 {
@@ -448,10 +448,10 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
         // Each part is staged under a unique name and renamed over part-{n}, so uploading the same
         // part number again replaces it whole, and the returned ETag is computed from the final
         // part file.
-        var part = Path.Combine(stage, $"part-{n}"); var lockPath = Lock(part); await lockPath.WaitAsync(ct).ConfigureAwait(false); var tmp = Path.Combine(stage, $"part-{n}.dravonix-tmp-{Guid.NewGuid():N}");
+        var part = Path.Combine(stage, $"part-{n}"); var partLock = Lock(part); await partLock.WaitAsync(ct).ConfigureAwait(false); var tmp = Path.Combine(stage, $"part-{n}.dravonix-tmp-{Guid.NewGuid():N}");
         try { await CopyLimited(content, tmp, ct, _limits.MaxPartSizeBytes).ConfigureAwait(false); File.Move(tmp, part, true); ApplyPrivatePermissions(part, false); return ProviderOperationResult<UploadPartResult>.Success(new() { PartNumber = n, PartETag = Etag(part) }); }
         catch (Exception ex) { return ProviderOperationResult<UploadPartResult>.Failure(MapError(ex)); }
-        finally { TryDelete(tmp); lockPath.Release(); }
+        finally { TryDelete(tmp); partLock.Release(); }
     }
 
     public async Task<ProviderOperationResult<CompleteMultipartUploadResult>> CompleteMultipartUploadAsync(StorageProviderContext c, MultipartUploadHandle h, IReadOnlyList<PartETag> parts, CancellationToken ct = default)
@@ -538,11 +538,11 @@ public sealed class LocalStorageProvider : IStorageProvider, IPresignedReplayPro
         if (await Ready<StorageInfo>(ct) is { } not) return not;
         try
         {
-            var root = Path.Combine(ScopeDir(c.Scope), "buckets"); long bc = 0, oc = 0, bytes = 0;
+            var root = Path.Combine(ScopeDir(c.Scope), "buckets"); long bucketCount = 0, objectCount = 0, bytes = 0;
             // Sizes are on-disk lengths, so encrypted objects count their ciphertext. Every
             // directory under buckets is counted, including one without bucket.json.
-            if (Directory.Exists(root)) foreach (var bucket in Directory.EnumerateDirectories(root)) { bc++; var objects = Path.Combine(bucket, "objects"); if (Directory.Exists(objects)) foreach (var payload in Directory.EnumerateFiles(objects, "*", SearchOption.AllDirectories)) { oc++; bytes += new FileInfo(payload).Length; } }
-            return ProviderOperationResult<StorageInfo>.Success(new() { BucketCount = bc, ObjectCount = oc, StoredBytes = bytes });
+            if (Directory.Exists(root)) foreach (var bucket in Directory.EnumerateDirectories(root)) { bucketCount++; var objects = Path.Combine(bucket, "objects"); if (Directory.Exists(objects)) foreach (var payload in Directory.EnumerateFiles(objects, "*", SearchOption.AllDirectories)) { objectCount++; bytes += new FileInfo(payload).Length; } }
+            return ProviderOperationResult<StorageInfo>.Success(new() { BucketCount = bucketCount, ObjectCount = objectCount, StoredBytes = bytes });
         }
         catch (Exception ex) { return ProviderOperationResult<StorageInfo>.Failure(MapError(ex)); }
     }
